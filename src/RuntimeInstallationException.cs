@@ -65,3 +65,17 @@ internal sealed class RuntimeInstallationException : InvalidOperationException
         return $"{action}\n失败阶段：{phase}；原始类型：{original.GetType().Name}；HResult：0x{original.HResult:X8}。{state}{discovered}{rollbackResult}";
     }
 }
+
+/// <summary>One move step of the runtime installation, with its error code and attempt count.</summary>
+internal sealed record RuntimeMoveDiagnostic(string Description, string Code, int Attempts);
+
+/// <summary>
+/// The runtime is still in use; its message is the advice shown to the user.
+/// </summary>
+internal sealed class RuntimeInUseException : IOException
+{
+    public RuntimeInUseException(string message, Exception? innerException = null)
+        : base(message, innerException)
+    {
+    }
+}

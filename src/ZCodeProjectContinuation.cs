@@ -11,6 +11,12 @@ internal sealed record ZCodePreparationFeedback(
     internal bool UserOnboardingComplete => false;
 }
 
+/// <summary>
+/// What the wizard keeps of a pending continuation across restarts; TryRestore checks it.
+/// </summary>
+internal sealed record ZCodeContinuationSnapshot(
+    int Schema, string Kind, DateTimeOffset StartedAtUtc, DateTimeOffset ExpiresAtUtc);
+
 internal sealed class ZCodeProjectContinuation
 {
     internal static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(10);
