@@ -42,6 +42,7 @@ internal static class VerifiedRangeDownload
         {
             UseCookies = false,
             ConnectTimeout = TimeSpan.FromSeconds(15),
+            AllowAutoRedirect = false,
             ConnectCallback = ConnectAsync
         };
         // Requests have no per-request timeout; the 30-minute deadline is the only overall limit.
@@ -173,6 +174,8 @@ internal static class VerifiedRangeDownload
                                 throw new InvalidOperationException("下载内容与完整性数据段大小不一致。");
                             }
                             await file.FlushAsync(cancellation);
+                            await file.DisposeAsync();
+                            file = null;
                             cancellation.ThrowIfCancellationRequested();
                             if (!await MatchesAsync(destination, sha256, cancellation))
                             {
@@ -194,6 +197,8 @@ internal static class VerifiedRangeDownload
                                 throw new InvalidOperationException("下载内容与完整性数据段大小不一致。");
                             }
                             await file.FlushAsync(cancellation);
+                            await file.DisposeAsync();
+                            file = null;
                             cancellation.ThrowIfCancellationRequested();
                             if (!await MatchesAsync(destination, sha256, cancellation))
                             {
