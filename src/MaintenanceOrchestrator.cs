@@ -137,7 +137,7 @@ internal static class VerifiedRangeDownload
                         {
                             throw new InvalidOperationException("下载源返回了无法验证的数据范围。");
                         }
-                        if (range.Length == 0 || range.Length > MaximumBytes || (range.To == range.Length - 1 && range.Length % ChunkBytes != 0) || (range.To != range.Length - 1 && (range.From + 1) % ChunkBytes != 0))
+                        if (range.Length == 0 || range.Length > MaximumBytes || (range.To == range.Length - 1 && range.Length % ChunkBytes != 0) || (range.To != range.Length - 1 && (range.To + 1) % ChunkBytes != 0))
                         {
                             throw new InvalidOperationException("下载源返回的数据范围不符合完整性边界。");
                         }

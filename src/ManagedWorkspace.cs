@@ -120,15 +120,15 @@ internal static class ManagedWorkspace
         {
             using JsonDocument marker = JsonDocument.Parse(
                 File.ReadAllText(Path.Combine(directory, Marker), Encoding.UTF8));
-            // InvalidDataException derives from IOException, so a wrong version or owner reaches
-            // the catch below and gets the same message as an unreadable marker.
+            // A wrong version or owner reaches the catch below and gets the same message as an
+            // unreadable marker.
             if (marker.RootElement.GetProperty("schema_version").GetInt32() != 1
                 || marker.RootElement.GetProperty("managed_by").GetString() != "video-to-obsidian")
             {
                 throw new InvalidDataException();
             }
         }
-        catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or KeyNotFoundException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or InvalidOperationException or KeyNotFoundException)
         {
             throw new InvalidOperationException(
                 "目标目录非空且无法确认是受管视知库工作区，已保留原文件。请导出诊断记录，勿自行覆盖。", ex);

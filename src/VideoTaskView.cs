@@ -187,7 +187,7 @@ internal sealed record VideoTaskView(
         {
             // Negative or non-integer byte counts leave the count at zero, which hides the size
             // line.
-            if (progress.TryGetProperty("bytes", out var count) && count.TryGetInt64(out var currentBytes) && currentBytes >= 0) bytes = currentBytes;
+            if (progress.TryGetProperty("bytes", out var count) && count.ValueKind == JsonValueKind.Number && count.TryGetInt64(out var currentBytes) && currentBytes >= 0) bytes = currentBytes;
             if (progress.TryGetProperty("total_bytes", out var totalProperty) && totalProperty.ValueKind == JsonValueKind.Number &&
                 totalProperty.TryGetInt64(out var totalBytes) && totalBytes > 0) total = totalBytes;
         }

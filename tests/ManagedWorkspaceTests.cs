@@ -91,6 +91,9 @@ public sealed class ManagedWorkspaceTests
         ManagedWorkspace.CheckBeforeRepair(_workspace);
         Assert.Throws<InvalidOperationException>(() => ManagedWorkspace.CheckBeforeRepair(unmarked));
         Assert.Throws<InvalidOperationException>(() => ManagedWorkspace.CheckBeforeRepair(_python));
+        File.WriteAllText(Path.Combine(_workspace, ".video-to-obsidian-workspace.json"),
+            """{"schema_version": 2, "managed_by": "video-to-obsidian"}""");
+        Assert.Throws<InvalidOperationException>(() => ManagedWorkspace.CheckBeforeRepair(_workspace));
     }
 
     [Fact]
