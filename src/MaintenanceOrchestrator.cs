@@ -90,7 +90,7 @@ internal static class VerifiedRangeDownload
             try
             {
                 long? total = null;
-                file = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.Asynchronous);
+                file = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, ChunkBytes, FileOptions.Asynchronous);
                 var position = file.Length;
                 // Only a non-empty prefix of whole chunks within the cap is resumed. For example,
                 // 5,242,880 bytes resumes at that offset, but 5,000,000 bytes restarts at 0.
@@ -100,7 +100,7 @@ internal static class VerifiedRangeDownload
                     file.SetLength(0);
                 }
                 file.Position = position;
-                var buffer = new byte[1 << 20];
+                var buffer = new byte[ChunkBytes];
                 var target = source;
                 // Each redirect sends the request again with the same Range start. After five
                 // redirects the attempt stops.
