@@ -56,13 +56,13 @@ internal sealed class RuntimeInstallationException : InvalidOperationException
         var state = rollback == "restored" ? "原核心已恢复。"
             : rollback == "failed" ? "自动恢复尚未完成，已保留新旧目录供排查。"
             : "本次准备未完成。";
-        var discovered = move == null ? ""
+        var moveResult = move == null ? ""
             : $"\n移动步骤：{move.Description}（{move.Code}）；尝试次数：{move.Attempts}。";
         var rollbackResult = rollbackMove == null ? ""
             : $"\n自动恢复移动步骤：{rollbackMove.Description}（{rollbackMove.Code}）；尝试次数：{rollbackMove.Attempts}。";
         // HResult prints as eight hex digits in two's complement, e.g. -2147024864 becomes
         // 0x80070020.
-        return $"{action}\n失败阶段：{phase}；原始类型：{original.GetType().Name}；HResult：0x{original.HResult:X8}。{state}{discovered}{rollbackResult}";
+        return $"{action}\n失败阶段：{phase}；原始类型：{original.GetType().Name}；HResult：0x{original.HResult:X8}。{state}{moveResult}{rollbackResult}";
     }
 }
 

@@ -76,11 +76,11 @@ internal static class ZCodeStartupSurface
         // an unexpected screen, which is treated as unknown.
         if (setupPanels.Length == 1)
         {
-            var (_, changing, action) = setupPanels[0];
+            var (_, prompt, action) = setupPanels[0];
             // On the last panel the action button may read as a saving indicator while the choice
             // is being saved; both count as that panel.
-            var changingAction = action == "开始使用" && Button("正在保存…");
-            if (Text(changing) && (Button(action) || changingAction) &&
+            var savingAction = action == "开始使用" && Button("正在保存…");
+            if (Text(prompt) && (Button(action) || savingAction) &&
                 Button("跳过") && Button("退出引导"))
             {
                 return new(
